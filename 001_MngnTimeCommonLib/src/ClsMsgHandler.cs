@@ -84,7 +84,7 @@ namespace MngnTimeCommon.Lib
             _objWTService = new ClsWTService();       // Win32API SERVICE
 
             // ウィンドウ作成
-            CreateHandle(new());
+            CreateHandle(new() { Caption = "" });
 
             // Hook
             SystemEvents.SessionEnding += OnSystemEvents_SessionEnding;

@@ -298,6 +298,20 @@ namespace MngnTimeOptionSettings.ViewModels
             .SetValidateAttribute(() => SmtpPass)
             .AddTo(Disposable);
 
+            // 保存ボタンは入力チェックのエラーがない間だけ押せる
+            ExecuteCommand = new[]
+            {
+                Cid.ObserveHasErrors, Timeout.ObserveHasErrors, Delay.ObserveHasErrors, Retry.ObserveHasErrors,
+                Wait.ObserveHasErrors, QueueCheckWait.ObserveHasErrors, Log.ObserveHasErrors, History.ObserveHasErrors,
+                Clean.ObserveHasErrors, IsEventlog.ObserveHasErrors, IsProxy.ObserveHasErrors, ProxyAddress.ObserveHasErrors,
+                IsNotifyPopup.ObserveHasErrors, IsNotifyMail.ObserveHasErrors, NotifyMailAddress.ObserveHasErrors,
+                SmtpServer.ObserveHasErrors, SmtpPort.ObserveHasErrors, IsSmtpSsltls.ObserveHasErrors,
+                IsSmtpAuth.ObserveHasErrors, SmtpUser.ObserveHasErrors, SmtpPass.ObserveHasErrors,
+            }
+            .CombineLatestValuesAreAllFalse()
+            .ToReactiveCommand()
+            .AddTo(Disposable);
+
             // Each list gets its own collection from GetLogLevelList, so the log-level and
             // notify-level dropdowns never share a selection; the defaults are "debug" for logging
             // and "error" for notification.
