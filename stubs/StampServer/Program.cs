@@ -13,7 +13,7 @@ using System.Threading;
 
 namespace MngnTime.Stubs
 {
-    /// <summary>The stamping server stand-in on HttpListener.</summary>
+    /// <summary>The stamping server stand-in on HttpListener (one request at a time, on its own thread).</summary>
     public class StampServer : IDisposable
     {
         /// <summary>The fields a stamp must carry (tid may be absent).</summary>
@@ -21,21 +21,15 @@ namespace MngnTime.Stubs
 
         private readonly HttpListener _listener = new();
         private readonly Thread _thread;
-        private int _failNext;
-        private int _requestCount;
 
         /// <summary>The stamps answered 200, in arrival order.</summary>
         public ConcurrentQueue<NameValueCollection> Stamps { get; } = new();
 
         /// <summary>Answer 500 to this many of the next requests (they are not kept as stamps).</summary>
-        public int FailNext
-        {
-            get => Volatile.Read(ref _failNext);
-            set => Volatile.Write(ref _failNext, value);
-        }
+        public int FailNext { get; set; }
 
         /// <summary>Every request received, answered or failed.</summary>
-        public int RequestCount => Volatile.Read(ref _requestCount);
+        public int RequestCount { get; private set; }
 
         /// <summary>Where each stamp is printed (null: nowhere).</summary>
         public TextWriter Output { get; set; }
@@ -73,7 +67,7 @@ namespace MngnTime.Stubs
 
         private void Answer(HttpListenerContext context)
         {
-            Interlocked.Increment(ref _requestCount);
+            RequestCount++;
 
             var fields = new NameValueCollection();
             AddFields(fields, context.Request.Url.Query);
@@ -81,8 +75,9 @@ namespace MngnTime.Stubs
                 using (var reader = new StreamReader(context.Request.InputStream, context.Request.ContentEncoding))
                     AddFields(fields, reader.ReadToEnd());
 
-            if (TakeFailure())
+            if (FailNext > 0)
             {
+                FailNext--;
                 context.Response.StatusCode = 500;
                 Output?.WriteLine("500 (FailNext)");
                 return;
@@ -101,17 +96,6 @@ namespace MngnTime.Stubs
             Stamps.Enqueue(fields);
             context.Response.StatusCode = 200;
             Output?.WriteLine($"cid={fields["cid"]} idm={fields["idm"]} tid={fields["tid"]} sts={fields["sts"]} tim={fields["tim"]}");
-        }
-
-        /// <summary>True (and one fewer to fail) while FailNext is above zero.</summary>
-        private bool TakeFailure()
-        {
-            while (true)
-            {
-                int current = FailNext;
-                if (current <= 0) return false;
-                if (Interlocked.CompareExchange(ref _failNext, current - 1, current) == current) return true;
-            }
         }
 
         /// <summary>Adds the pairs of a query string or url-encoded form body.</summary>
