@@ -33,6 +33,7 @@ namespace MngnTimeCommon.Lib
             var messageBldr = new StringBuilder();
             IntPtr hToken_System = default;
             var hToken_UserPrimary = IntPtr.Zero;
+            var pEnv = IntPtr.Zero;
             var objProcInfo = new Win32Api.PROCESS_INFORMATION();
             var objStartInfo = new Win32Api.STARTUPINFO();
             var sessionIdForLogmeIn = 0u;
@@ -129,7 +130,7 @@ namespace MngnTimeCommon.Lib
                     // 48 is 0x10 | 0x20 (CREATE_NEW_CONSOLE | NORMAL_PRIORITY_CLASS). 1024 is
                     // 0x400 (CREATE_UNICODE_ENVIRONMENT). If the environment block cannot be
                     // built, the launch is abandoned.
-                    if (Win32Api.CreateEnvironmentBlock(out IntPtr pEnv, hToken_UserPrimary, true))
+                    if (Win32Api.CreateEnvironmentBlock(out pEnv, hToken_UserPrimary, true))
                     {
                         // CREATE_UNICODE_ENVIRONMENT
                         intStartupOption = intStartupOption | 1024;
@@ -149,8 +150,8 @@ namespace MngnTimeCommon.Lib
                         IntPtr.Zero,
                         IntPtr.Zero,
                         false,
-                        0,
-                        IntPtr.Zero,
+                        intStartupOption,
+                        pEnv,
                         null,
                         ref objStartInfo,
                         out objProcInfo))
@@ -177,6 +178,7 @@ namespace MngnTimeCommon.Lib
                         ClsLog.TerminalToMessageSend("Message", string.Format("DestroyEnvironmentBlock() failed (Last Error: {0})", Marshal.GetLastWin32Error()), (int)sessionIdForLogmeIn);
                         throw new Win32Exception(string.Format("DestroyEnvironmentBlock() failed (Last Error: {0})", Marshal.GetLastWin32Error()));
                     }
+                    pEnv = IntPtr.Zero;
 
                     isSucceeded = true;
                 }
@@ -205,7 +207,9 @@ namespace MngnTimeCommon.Lib
             finally
             {
                 // This runs on every path. Handles that were never obtained are still IntPtr.Zero
-                // and are passed to CloseHandle as they are.
+                // and are passed to CloseHandle as they are. An environment block not yet destroyed
+                // (a failure after it was built) is destroyed here.
+                if (pEnv != IntPtr.Zero) Win32Api.DestroyEnvironmentBlock(pEnv);
                 Win32Api.CloseHandle(hToken_System);
                 Win32Api.CloseHandle(hToken_UserPrimary);
                 Win32Api.CloseHandle(objProcInfo.hProcess);

@@ -315,17 +315,18 @@ namespace MngnTimeCommon.Lib
             if (ObjParam.UnprocessedQueues.Count > 0)
             {
                 var intMethodResult = ExitCode.Exception;
-                // Sending a queued stamp can overwrite the current Idm, Tid and Sts, so they are
-                // saved here and put back after the loop.
-                var strBackupIDM = ObjParam.Idm;
-                var strBackupTID = ObjParam.Tid;
-                var strBackupSTS = ObjParam.Sts;
 
                 List<string> lstWrkQueues = new();
 
                 // スタンプ送信中は割り込まない
                 lock (_objLock)
                 {
+                    // Sending a queued stamp can overwrite the current Idm, Tid and Sts, so they are
+                    // saved here and put back after the loop, both under the lock.
+                    var strBackupIDM = ObjParam.Idm;
+                    var strBackupTID = ObjParam.Tid;
+                    var strBackupSTS = ObjParam.Sts;
+
                     // The order is _objLock, then Sessions.SyncRoot, the same as in OnSessionLogon
                     // and OnSessionLogoff. Taking them in the other order could deadlock.
                     lock (_objWTService.Sessions.SyncRoot)
@@ -379,12 +380,12 @@ namespace MngnTimeCommon.Lib
                             if (ExitCode.OK == intMethodResult) ObjParam.DeleteQueue(strQueue, ObjParam.Sts);
                         }
                     }
+                    // Restored only when the queue was not empty; an exception that escapes the loop
+                    // skips this restore.
+                    ObjParam.Idm = strBackupIDM;
+                    ObjParam.Tid = strBackupTID;
+                    ObjParam.Sts = strBackupSTS;
                 }
-                // Restored only when the queue was not empty; an exception that escapes the loop
-                // skips this restore.
-                ObjParam.Idm = strBackupIDM;
-                ObjParam.Tid = strBackupTID;
-                ObjParam.Sts = strBackupSTS;
             }
             else ObjParam.ObjLog.Debug("未送信の打刻情報はありませんでした。");
             LogUtil.DebugMethodEnd();
@@ -473,6 +474,7 @@ namespace MngnTimeCommon.Lib
             // seen when ExitWindowsEx fails.
             Win32Api.LookupPrivilegeValue(null, Win32Api.SE_SHUTDOWN_NAME, out tkp.Luid);
             Win32Api.AdjustTokenPrivileges(htok, false, ref tkp, 0, IntPtr.Zero, IntPtr.Zero);
+            Win32Api.CloseHandle(htok);
         }
 
         // ----------------------------------------------------------[[撤退予定☆]]
@@ -979,14 +981,14 @@ namespace MngnTimeCommon.Lib
                         if (ObjParam.IsLockSleepStamp && _objWTService.Sessions.Count > 0)
                         {
                             // A copy is used because OnSessionLogoff removes sessions from the
-                            // live table. On resume the copy is taken after the removals, so it
-                            // may be empty.
+                            // live table. On resume the table is read again from Windows.
                             var htSessions = new Hashtable(_objWTService.Sessions);
                             foreach (int x in htSessions.Keys)
                                 OnSessionLogoff(x, EventName.PowerModeSuspend, true);
                         }
                         break;
                     case PowerModes.Resume:
+                        _objWTService.GetSessionList();
                         if (ObjParam.IsLockSleepStamp && _objWTService.Sessions.Count > 0)
                         {
                             var htSessions = new Hashtable(_objWTService.Sessions);
@@ -1091,7 +1093,7 @@ namespace MngnTimeCommon.Lib
             {
                 string strMsg;
                 // WM_QUERYENDSESSION
-                if (m.LParam.ToInt32() == 0)
+                if (m.LParam == IntPtr.Zero)
                 {
                     strMsg = $"{EventName.QueryEndSessionShutdown}({m.WParam.ToInt32()})";
                     if (ObjParam.IsNeedLogoff)
@@ -1138,7 +1140,7 @@ namespace MngnTimeCommon.Lib
 
                 // WM_ENDSESSION(W_PARAM,L_PARAM) Debug Line
                 if ((m.WParam.ToInt32() == 0)
-                 && (m.LParam.ToInt32() == 0)
+                 && (m.LParam == IntPtr.Zero)
                     )
                 {
                     if (ObjParam.IsVerbose)
@@ -1149,9 +1151,9 @@ namespace MngnTimeCommon.Lib
                 else
                 {
                     if (ObjParam.IsVerbose)
-                        OnSessionOther(0, "WM_ENDSESSION(W=" + m.WParam.ToInt32() + "/L=" + m.LParam.ToInt32() + ")");
+                        OnSessionOther(0, "WM_ENDSESSION(W=" + m.WParam.ToInt32() + "/L=" + m.LParam.ToInt64() + ")");
                     else
-                        OnSessionOtherLog(0, "WM_ENDSESSION(W=" + m.WParam.ToInt32() + "/L=" + m.LParam.ToInt32() + ")");
+                        OnSessionOtherLog(0, "WM_ENDSESSION(W=" + m.WParam.ToInt32() + "/L=" + m.LParam.ToInt64() + ")");
 
                 }
             }

@@ -237,8 +237,8 @@ namespace MngnTimeOptionSettings.ViewModels
 
             // The proxy flag and the address check each other: the flag reports an error when it
             // is on and the address is empty, and the address reports an error when it is empty
-            // while the flag is on. Each check runs only when its own property changes, so
-            // toggling one does not re-run the other's check.
+            // while the flag is on. A change to either re-runs the other's check (below), as it
+            // also does for the mail and SMTP auth flags and their fields.
             IsProxy = new ReactiveProperty<bool>(false)
             .SetValidateNotifyError(v => ProxyValidation(v))
             .SetValidateAttribute(() => IsProxy)
@@ -297,6 +297,21 @@ namespace MngnTimeOptionSettings.ViewModels
             .SetValidateNotifyError(v => SmtpAuthRelateValidation(v))
             .SetValidateAttribute(() => SmtpPass)
             .AddTo(Disposable);
+
+            // 関連項目が変わったらフラグ側と関連項目側のチェックをやり直す
+            foreach (var (objFlag, objItems) in new[]
+            {
+                (IsProxy, new[] { ProxyAddress }),
+                (IsNotifyMail, new[] { NotifyMailAddress, SmtpServer, SmtpPort }),
+                (IsSmtpAuth, new[] { SmtpUser, SmtpPass }),
+            })
+            {
+                foreach (var objItem in objItems)
+                {
+                    objItem.Subscribe(_ => objFlag.ForceValidate()).AddTo(Disposable);
+                    objFlag.Subscribe(_ => objItem.ForceValidate()).AddTo(Disposable);
+                }
+            }
 
             // 保存ボタンは入力チェックのエラーがない間だけ押せる
             ExecuteCommand = new[]

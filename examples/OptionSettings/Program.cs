@@ -41,7 +41,7 @@ namespace OptionSettings
                 if (strError is not null) Console.WriteLine($"{strArg}: {strError}");
                 intErrors += strError is null ? 0 : 1;
             }
-            // 項目間のチェックは自項目の変更時にしか動かないため、保存ボタンと同様に全項目をチェックし直す
+            // 保存ボタンと同様に全項目をチェックし直す
             foreach (var objProp in typeof(OptionSettingViewModel).GetProperties())
             {
                 var objValue = objProp.GetValue(objVm);

@@ -7,10 +7,14 @@
  * - Sessions come from the file named by WIN32STUB_SESSIONS, read anew on each call: lines
  *   "<id> <user>" (the user may be missing), the first line is the active console session.
  *   No file or no lines: no sessions.
- * - CreateProcessAsUser runs lpCommandLine with /bin/sh -c; the child's pid is the process
- *   handle that WaitForSingleObject waits for.
+ * - CreateProcessAsUser runs lpCommandLine with /bin/sh -c, in the environment block it is
+ *   given (UTF-16 with CREATE_UNICODE_ENVIRONMENT, else ANSI) or else in this process's; the
+ *   child's pid is the process handle that WaitForSingleObject waits for.
+ * - WTSQueryUserToken's token (and DuplicateTokenEx's copy of it) names its session;
+ *   CreateEnvironmentBlock gives for it this process's environment (with bInherit) and
+ *   USERNAME set to the session's user, as UTF-16, one unit a byte.
  * - WTSSendMessage and ExitWindowsEx only write what they were asked to stderr.
- * - The token and privilege calls succeed and give dummy values.
+ * - The other token and privilege calls succeed and give dummy values.
  *
  * Mono passes CharSet.Auto strings as UTF-8 char*, a bool as a 4-byte int, and reads errno
  * as the last Win32 error, so failures set errno.
@@ -25,11 +29,15 @@
 #include <sys/wait.h>
 #include <unistd.h>
 
+extern char **environ;
+
 typedef int BOOL;
 #define TRUE 1
 #define FALSE 0
 
 #define STUB_TOKEN ((void *)0x70C0)
+#define USER_TOKEN_BASE ((intptr_t)0x70C000000LL) /* a session's token is this plus its id */
+#define CREATE_UNICODE_ENVIRONMENT 0x400
 #define WAIT_OBJECT_0 0u
 #define WAIT_FAILED 0xFFFFFFFFu
 #define WTS_USER_NAME 5
@@ -136,7 +144,7 @@ BOOL WTSQueryUserToken(uint32_t sessionId, void **phToken)
     if (!user)
         return FALSE;
     free(user);
-    *phToken = STUB_TOKEN;
+    *phToken = (void *)(USER_TOKEN_BASE + sessionId);
     return TRUE;
 }
 
@@ -248,8 +256,8 @@ BOOL OpenProcessToken(void *processHandle, uint32_t desiredAccess, void **tokenH
 BOOL DuplicateTokenEx(void *hExistingToken, uint32_t dwDesiredAccess, void *lpTokenAttributes,
                       int impersonationLevel, int tokenType, void **phNewToken)
 {
-    (void)hExistingToken; (void)dwDesiredAccess; (void)lpTokenAttributes; (void)impersonationLevel; (void)tokenType;
-    *phNewToken = STUB_TOKEN;
+    (void)dwDesiredAccess; (void)lpTokenAttributes; (void)impersonationLevel; (void)tokenType;
+    *phNewToken = hExistingToken;
     return TRUE;
 }
 
@@ -278,30 +286,60 @@ BOOL AdjustTokenPrivileges(void *tokenHandle, BOOL disableAllPrivileges, void *n
     return TRUE;
 }
 
+/* The variables of an environment block (UTF-16 one unit a byte, or ANSI) as a new NULL-ended list. */
+static char **block_vars(const void *block, BOOL unicode)
+{
+    const uint16_t *wide = block;
+    const char *ansi = block;
+    size_t count = 0, at = 0, len;
+    char **vars;
+
+#define UNIT(i) (unicode ? (char)wide[i] : ansi[i])
+    for (size_t i = 0; UNIT(i); i++, count++)
+        while (UNIT(i))
+            i++;
+    vars = calloc(count + 1, sizeof(char *));
+    for (size_t n = 0; vars && n < count; n++, at += len + 1) {
+        for (len = 0; UNIT(at + len); len++)
+            ;
+        if (!(vars[n] = malloc(len + 1)))
+            break;
+        for (size_t k = 0; k <= len; k++)
+            vars[n][k] = UNIT(at + k);
+    }
+#undef UNIT
+    return vars;
+}
+
 BOOL CreateProcessAsUser(void *hToken, const char *lpApplicationName, const char *lpCommandLine,
                          void *lpProcessAttributes, void *lpThreadAttributes, BOOL bInheritHandles,
                          int dwCreationFlags, void *lpEnvironment, const char *lpCurrentDirectory,
                          void *lpStartupInfo, PROCESS_INFORMATION *lpProcessInformation)
 {
     const char *command = lpCommandLine ? lpCommandLine : lpApplicationName;
+    char **vars;
     pid_t pid;
 
     (void)hToken; (void)lpProcessAttributes; (void)lpThreadAttributes; (void)bInheritHandles;
-    (void)dwCreationFlags; (void)lpEnvironment; (void)lpStartupInfo;
+    (void)lpStartupInfo;
     memset(lpProcessInformation, 0, sizeof(*lpProcessInformation));
     if (!command) {
         errno = EINVAL;
         return FALSE;
     }
+    vars = lpEnvironment ? block_vars(lpEnvironment, (dwCreationFlags & CREATE_UNICODE_ENVIRONMENT) != 0) : NULL;
     pid = fork();
-    if (pid == -1)
-        return FALSE;
     if (pid == 0) {
         if (lpCurrentDirectory && chdir(lpCurrentDirectory) != 0)
             _exit(127);
-        execl("/bin/sh", "sh", "-c", command, (char *)NULL);
+        execle("/bin/sh", "sh", "-c", command, (char *)NULL, vars ? vars : environ);
         _exit(127);
     }
+    for (char **var = vars; var && *var; var++)
+        free(*var);
+    free(vars);
+    if (pid == -1)
+        return FALSE;
     lpProcessInformation->hProcess = (void *)(intptr_t)pid;
     lpProcessInformation->dwProcessId = pid;
     return TRUE;
@@ -309,14 +347,42 @@ BOOL CreateProcessAsUser(void *hToken, const char *lpApplicationName, const char
 
 /* ---- userenv ---- */
 
+/* Puts var into a UTF-16 block at at, one unit a byte, with its NUL; returns where the next goes. */
+static uint16_t *block_add(uint16_t *at, const char *var)
+{
+    while (*var)
+        *at++ = (unsigned char)*var++;
+    *at++ = 0;
+    return at;
+}
+
 BOOL CreateEnvironmentBlock(void **lpEnvironment, void *hToken, BOOL bInherit)
 {
-    (void)hToken; (void)bInherit;
-    *lpEnvironment = calloc(2, 2); /* an empty block: two UTF-16 NULs */
-    if (!*lpEnvironment) {
+    intptr_t token = (intptr_t)hToken;
+    char *user = token >= USER_TOKEN_BASE ? session_user((int)(token - USER_TOKEN_BASE)) : NULL;
+    char *username = NULL;
+    size_t units = 2; /* the block ends with two NULs */
+    uint16_t *at;
+
+    if (user && asprintf(&username, "USERNAME=%s", user) == -1)
+        username = NULL;
+    free(user);
+    if (username)
+        units += strlen(username) + 1;
+    for (char **var = environ; bInherit && *var; var++)
+        units += strlen(*var) + 1;
+    *lpEnvironment = at = calloc(units, sizeof(uint16_t));
+    if (!at) {
+        free(username);
         errno = ENOMEM;
         return FALSE;
     }
+    for (char **var = environ; bInherit && *var; var++)
+        if (!username || strncmp(*var, "USERNAME=", 9) != 0)
+            at = block_add(at, *var);
+    if (username)
+        block_add(at, username);
+    free(username);
     return TRUE;
 }
 

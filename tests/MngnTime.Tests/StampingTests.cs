@@ -1,3 +1,4 @@
+using Microsoft.Win32;
 using MngnTime.Stubs;
 using MngnTimeCommon.Constants;
 using MngnTimeCommon.Lib;
@@ -61,7 +62,7 @@ namespace MngnTime.Tests
                 .GetField("_objWTService", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Handler)).Sessions.Count;
 
             /// <summary>Puts a message into the handler window's queue; the pump thread hands it to WndProc.</summary>
-            public void Post(int msg, int wParam, int lParam) =>
+            public void Post(int msg, int wParam, long lParam) =>
                 PostMessage.Invoke(null, new object[] { Handler.ObjHandle, Enum.ToObject(MsgType, msg), (IntPtr)wParam, (IntPtr)lParam });
 
             /// <summary>Waits until WndProc has handled every message posted so far (a marker event is logged).</summary>
@@ -118,14 +119,18 @@ namespace MngnTime.Tests
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
-        public void LockAndUnlockStampEndThenStartOnlyWithLockSleepStamp(bool lockSleepStamp)
+        public void LockUnlockSuspendAndResumeStampEndThenStartOnlyWithLockSleepStamp(bool lockSleepStamp)
         {
             using var run = new Run("1 alice\n", c => c.LockSleepStamp = lockSleepStamp.ToString());
             run.Post(Wts, Win32Api.WTS_SESSION_LOCK, 1);
             run.Post(Wts, Win32Api.WTS_SESSION_UNLOCK, 1);
             run.Drain();
+            var objOnPowerModeChanged = typeof(ClsMsgHandler).GetMethod("OnSystemEvents_PowerModeChanged", BindingFlags.Instance | BindingFlags.NonPublic);
+            foreach (var mode in new[] { PowerModes.Suspend, PowerModes.Resume })
+                objOnPowerModeChanged.Invoke(run.Handler, new object[] { null, new PowerModeChangedEventArgs(mode) });
 
-            Assert.Equal(lockSleepStamp ? new[] { "end alice", "start alice" } : new string[0], run.Received);
+            var endThenStart = new[] { "end alice", "start alice" };
+            Assert.Equal(lockSleepStamp ? endThenStart.Concat(endThenStart) : new string[0], run.Received);
         }
 
         [Fact]
@@ -136,15 +141,19 @@ namespace MngnTime.Tests
             Assert.Equal(new[] { "start alice", "start bob" }, run.Received.OrderBy(x => x, StringComparer.Ordinal));
         }
 
-        [Fact]
-        public void QueryEndSessionForShutdownStampsEndOnce()
+        [Theory]
+        [InlineData(0L)]
+        [InlineData(0x80000000L)] // ENDSESSION_LOGOFF, the high bit of a 32-bit lParam
+        public void QueryEndSessionForShutdownOrLogoffStampsEndOnce(long lParam)
         {
             using var run = new Run("1 alice\n", adjust: p => p.IsHaltHijack = false);
-            run.Post(Win32Api.WM_QUERYENDSESSION, 0, 0);
-            run.Post(Win32Api.WM_QUERYENDSESSION, 0, 0);
+            run.Post(Win32Api.WM_QUERYENDSESSION, 0, lParam);
+            run.Post(Win32Api.WM_QUERYENDSESSION, 0, lParam);
+            run.Post(Win32Api.WM_ENDSESSION, 1, lParam);
             run.Drain();
 
             Assert.Equal(new[] { "end alice" }, run.Received);
+            Assert.Contains($"WM_ENDSESSION(W=1/L={lParam})", TestUtil.ReadLog(run.Param));
         }
 
         [Theory]

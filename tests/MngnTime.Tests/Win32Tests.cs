@@ -20,15 +20,16 @@ namespace MngnTime.Tests
         }
 
         [Fact]
-        public void StartProcessRunsTheCommandAndWaitsForItButFailsWithoutASession()
+        public void StartProcessRunsTheCommandAsTheSessionUserAndWaitsForItButFailsWithoutASession()
         {
             var strOut = Path.Combine(TestUtil.NewFolder(), "out.txt");
             WithSessions("1 alice\n", () =>
             {
                 // The sleep makes the file appear late: it is there only if StartProcess waited.
-                Assert.True(ClsCreateProcess.StartProcess($"sleep 1; echo ran > '{strOut}'", out string strMessage));
+                // USERNAME comes from the session user's environment block.
+                Assert.True(ClsCreateProcess.StartProcess($"sleep 1; echo \"$USERNAME\" > '{strOut}'", out string strMessage));
                 Assert.Equal("", strMessage);
-                Assert.True(File.Exists(strOut));
+                Assert.Equal("alice\n", File.ReadAllText(strOut));
             });
 
             WithSessions("", () =>
