@@ -1,6 +1,6 @@
 /*
  * Stands in for the Windows API calls the project makes through wtsapi32, kernel32, advapi32,
- * userenv and user32 (declared in 001_MngnTimeCommonLib/src/Constants/Win32Api.cs), so that it
+ * userenv and user32 (declared in MngnTimeCommon/Constants/Win32Api.cs), so that it
  * runs on Linux under Mono. The same source is built into libwtsapi32.so, libkernel32.so,
  * libadvapi32.so, libuserenv.so and libuser32.so (win32stub.targets).
  *
