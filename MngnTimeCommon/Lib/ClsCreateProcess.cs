@@ -83,22 +83,20 @@ namespace MngnTimeCommon.Lib
                     var objTokenPriv = new Win32Api.TOKEN_PRIVILEGES();
                     objTokenPriv.PrivilegeCount = 1;
                     objTokenPriv.Privileges = new Win32Api.LUID_AND_ATTRIBUTES();
-                    // The same tkp is reused for both privileges. Each AdjustTokenPrivileges call
-                    // enables only the one LUID stored in it at that moment.
-                    var tkp = objTokenPriv;
-                    // SE_PRIVILEGE_ENABLED
-                    tkp.Privileges.Attributes = 2u;
+                    // The same objTokenPriv is reused for both privileges. Each AdjustTokenPrivileges
+                    // call enables only the one LUID stored in it at that moment.
+                    objTokenPriv.Privileges.Attributes = Win32Api.SE_PRIVILEGE_ENABLED;
 
                     ulong id = 0;
                     // None of the return values are checked, so a privilege that cannot be enabled
                     // does not stop the launch.
                     Win32Api.LookupPrivilegeValue(null, "SeAssignPrimaryTokenPrivilege", ref id);
-                    tkp.Privileges.Luid = id;
-                    Win32Api.AdjustTokenPrivileges(hToken_UserPrimary, false, ref tkp, 0, IntPtr.Zero, IntPtr.Zero);
+                    objTokenPriv.Privileges.Luid = id;
+                    Win32Api.AdjustTokenPrivileges(hToken_UserPrimary, false, ref objTokenPriv, 0, IntPtr.Zero, IntPtr.Zero);
 
                     Win32Api.LookupPrivilegeValue(null, "SeIncreaseQuotaPrivilege", ref id);
-                    tkp.Privileges.Luid = id;
-                    Win32Api.AdjustTokenPrivileges(hToken_UserPrimary, false, ref tkp, 0, IntPtr.Zero, IntPtr.Zero);
+                    objTokenPriv.Privileges.Luid = id;
+                    Win32Api.AdjustTokenPrivileges(hToken_UserPrimary, false, ref objTokenPriv, 0, IntPtr.Zero, IntPtr.Zero);
 
                     // cb must equal the structure's size. Every other field is zero or null, which
                     // leaves all STARTUPINFO options unset.
