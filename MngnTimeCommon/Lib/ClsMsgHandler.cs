@@ -684,7 +684,7 @@ namespace MngnTimeCommon.Lib
                         ObjParam.IsBusy = true;
                         ObjParam.IsNeedLogoff = true;
                         ObjParam.IsLoggedOn = true;
-                        ObjParam.TimeStartBusy = DateUtil.GetFormatedDate("yyyy/MM/dd HH:mm:ss");
+                        ObjParam.TimeStartBusy = DateUtil.GetFormatedDate(DateUtil.DateTimeFormat);
                         strMethodResult = "";
                         strMethodResult += $"イベント検知：SessionID={intSessionId} 状態={strStatus}";
 
@@ -771,7 +771,7 @@ namespace MngnTimeCommon.Lib
             {
                 if (_blnIsShutdownNow)
                 {
-                    ObjParam.TimeStartBusy = DateUtil.GetFormatedDate("yyyy/MM/dd HH:mm:ss");
+                    ObjParam.TimeStartBusy = DateUtil.GetFormatedDate(DateUtil.DateTimeFormat);
                     strMethodResult = $@"TimeStartBusy:{ObjParam.TimeStartBusy} ";
                     strMethodResult += $"イベント検知：SessionID={intSessionId} 状態={strStatus}{Environment.NewLine}";
                     strMethodResult += "SHUTDOWN中";
@@ -782,7 +782,7 @@ namespace MngnTimeCommon.Lib
 
                 if (_blnIsLogoffNow)
                 {
-                    ObjParam.TimeStartBusy = DateUtil.GetFormatedDate("yyyy/MM/dd HH:mm:ss");
+                    ObjParam.TimeStartBusy = DateUtil.GetFormatedDate(DateUtil.DateTimeFormat);
                     strMethodResult = $@"TimeStartBusy:{ObjParam.TimeStartBusy} ";
                     strMethodResult += $"イベント検知：SessionID={intSessionId} 状態={strStatus}{Environment.NewLine}";
                     strMethodResult += "ログオフ中";
@@ -802,7 +802,7 @@ namespace MngnTimeCommon.Lib
                     {
                         ObjParam.IsBusy = true;
                         ObjParam.IsLoggedOn = false;
-                        ObjParam.TimeStartBusy = DateUtil.GetFormatedDate("yyyy/MM/dd HH:mm:ss");
+                        ObjParam.TimeStartBusy = DateUtil.GetFormatedDate(DateUtil.DateTimeFormat);
                         strMethodResult = $@"TimeStartBusy:{ObjParam.TimeStartBusy} ";
                         strMethodResult += $"イベント検知：SessionID={intSessionId} 状態={strStatus}";
 
@@ -946,9 +946,9 @@ namespace MngnTimeCommon.Lib
                 strMethodResult += $"イベント検知：状態={EventName.SessionEndingOther}({e.Reason})";
             }
 
-            // Log level code 1 goes through Debug; other levels write the line straight to the
+            // The debug log level goes through Debug; other levels write the line straight to the
             // file at debug level.
-            if (ObjParam.ObjLog.LogLevelCode == 1)
+            if (ObjParam.ObjLog.LogLevelCode == (int)LogLevel.Debug)
                 ObjParam.ObjLog.Debug(strMethodResult);
             else
                 ObjParam.ObjLog.WriteFile(strMethodResult, LogLevel.Debug, null);
