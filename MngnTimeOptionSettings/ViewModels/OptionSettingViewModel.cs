@@ -382,7 +382,7 @@ namespace MngnTimeOptionSettings.ViewModels
             var logLevel = LogLevels.FirstOrDefault(v => v.Key.ToLower() == this.optsConfig.LogLevel.ToLower());
             if(logLevel == null)
             {
-                this.LogLevel = LogLevels.FirstOrDefault(v => v.Key.ToLower() == "debug".ToLower());
+                this.LogLevel = LogLevels.FirstOrDefault(v => v.Key.ToLower() == "debug");
             }
             else
             {
@@ -396,7 +396,7 @@ namespace MngnTimeOptionSettings.ViewModels
             var notifyLevel = NotifyLevels.FirstOrDefault(v => v.Key.ToLower() == this.optsConfig.NotifyLevel.ToLower());
             if (notifyLevel == null)
             {
-                this.NotifyLevel = NotifyLevels.FirstOrDefault(v => v.Key.ToLower() == "error".ToLower());
+                this.NotifyLevel = NotifyLevels.FirstOrDefault(v => v.Key.ToLower() == "error");
             }
             else
             {
@@ -439,7 +439,7 @@ namespace MngnTimeOptionSettings.ViewModels
             // "error" for the notify level), so the store never gets a null level.
             if (LogLevel.Key == null)
             {
-                optsConfig.LogLevel = "debug".ToLower();
+                optsConfig.LogLevel = "debug";
 
             }
             else
@@ -450,7 +450,7 @@ namespace MngnTimeOptionSettings.ViewModels
             optsConfig.ProxyAddress = ProxyAddress.Value;
             if (NotifyLevel.Key == null)
             {
-                optsConfig.NotifyLevel = "error".ToLower();
+                optsConfig.NotifyLevel = "error";
 
             }
             else
@@ -560,8 +560,8 @@ namespace MngnTimeOptionSettings.ViewModels
         {
             if (value)
             {
-                // The check reads the current values of the other properties, so its result
-                // reflects those fields as they stood when this flag last changed.
+                // The check reads the current values of the other properties; a change to either
+                // of them runs it again.
                 if (string.IsNullOrEmpty(SmtpUser.Value) || string.IsNullOrEmpty(SmtpPass.Value))
                 {
                     return "認証が必要な場合はユーザー名・パスワードの項目を入力してください";
